@@ -164,11 +164,13 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        private Dictionary<(string, string), string> _fileValues;
 
         public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             Directory.CreateDirectory(Path.GetDirectoryName(configPath));
+            _fileValues = Read();
         }
 
         public string ConfigFilePath { get; }
@@ -176,11 +178,11 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        // The value comes from the file where it has one, else the default; then the file is written with every bound entry.
+        // The value comes from the file as it was read, else the default; then the file is written with every bound entry.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription ?? new ConfigDescription(""));
-            if (Read().TryGetValue((section, key), out string text)) entry.SetSerializedValue(text);
+            if (_fileValues.TryGetValue((section, key), out string text)) entry.SetSerializedValue(text);
             _entries.Add(entry);
             Save();
             return entry;
@@ -189,9 +191,9 @@ namespace BepInEx.Configuration
         // Reads the file again; each entry whose value changed raises SettingChanged.
         public void Reload()
         {
-            Dictionary<(string, string), string> values = Read();
+            _fileValues = Read();
             foreach (ConfigEntryBase entry in _entries)
-                if (values.TryGetValue((entry.Section, entry.Key), out string text)) entry.SetSerializedValue(text);
+                if (_fileValues.TryGetValue((entry.Section, entry.Key), out string text)) entry.SetSerializedValue(text);
         }
 
         private Dictionary<(string, string), string> Read()

@@ -24,6 +24,8 @@ public class ZNetScene : MonoBehaviour
         foreach (GameObject prefab in m_prefabs) m_namedPrefabs[prefab.name] = prefab;
     }
 
+    private void OnDestroy() => instance = null;
+
     public GameObject GetPrefab(string name) => m_namedPrefabs.TryGetValue(name, out GameObject prefab) ? prefab : null;
 }
 
