@@ -5,15 +5,15 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { On }
+    public enum IndexFormat { UInt32 }
 }
 
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Trilinear }
 
     public struct Bounds
     {
@@ -106,9 +106,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     // A material keeps the shader, properties, textures and keywords it is given; its shader has every property.

@@ -116,7 +116,7 @@ public class WearNTear : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, Building, Furniture }
+    public enum PieceCategory { Crafting }
 
     public string m_name = "";
     public string m_description = "";
