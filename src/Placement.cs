@@ -29,7 +29,7 @@ namespace SimpleFishingTrap
         private const float MinWaterDepth = 0.05f; // how far below the water level the ground must be
 
         internal static bool IsOurs(GameObject go) =>
-            go != null && go.name.StartsWith("SimpleFishingTrap", System.StringComparison.Ordinal);
+            go != null && go.name.StartsWith(TrapPrefab.PrefabName, System.StringComparison.Ordinal);
 
         /// <summary>True if a trap standing at <paramref name="pos"/> is close enough to water.</summary>
         internal static bool NearWater(Vector3 pos)

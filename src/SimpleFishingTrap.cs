@@ -383,7 +383,7 @@ namespace SimpleFishingTrap
 
                 // One shared material means the textures load once for all objects.
                 Material material = MakeMaterial(baseMaterial); // one shared material across objects
-                var root = new GameObject("SimpleFishingTrap_Model");
+                var root = new GameObject(TrapPrefab.ModelAssetName);
                 root.transform.SetParent(holder, false);
                 bool hasCollider = false;
 
@@ -572,9 +572,9 @@ namespace SimpleFishingTrap
                 {
                     name = "SimpleFishingTrap_Mat"
                 };
-                var albedo = LoadTexture(TrapPrefab.FindFile(ObjModel.AlbedoFile), false);
+                var albedo = LoadTexture(TrapPrefab.FindFile(AlbedoFile), false);
                 if (albedo != null) m.mainTexture = albedo;
-                else Plugin.Log.LogWarning("'" + ObjModel.AlbedoFile + "' not found — model will be untextured.");
+                else Plugin.Log.LogWarning("'" + AlbedoFile + "' not found — model will be untextured.");
                 m.color = UnityEngine.Color.white;
                 if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", 0f);
                 if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0.1f);
@@ -595,11 +595,11 @@ namespace SimpleFishingTrap
             mat.name = "SimpleFishingTrap_Mat";
             if (mat.HasProperty("_Color")) mat.SetColor("_Color", UnityEngine.Color.white);
 
-            var mainTex = LoadTexture(TrapPrefab.FindFile(ObjModel.AlbedoFile), false);
+            var mainTex = LoadTexture(TrapPrefab.FindFile(AlbedoFile), false);
             if (mainTex != null && mat.HasProperty("_MainTex")) mat.SetTexture("_MainTex", mainTex);
-            else if (mainTex == null) Plugin.Log.LogWarning("'" + ObjModel.AlbedoFile + "' not found — model will be untextured.");
+            else if (mainTex == null) Plugin.Log.LogWarning("'" + AlbedoFile + "' not found — model will be untextured.");
 
-            var normalTex = LoadTexture(TrapPrefab.FindFile(ObjModel.NormalFile), true);
+            var normalTex = LoadTexture(TrapPrefab.FindFile(NormalFile), true);
             if (mat.HasProperty("_BumpMap"))
             {
                 mat.SetTexture("_BumpMap", normalTex);

@@ -162,7 +162,7 @@ namespace SimpleFishingTrap
 
             if (proto == null)
             {
-                string objPath = FindFile("SimpleFishingTrap.obj");
+                string objPath = FindFile(ObjModel.ObjFile);
                 if (objPath != null)
                 {
                     proto = ObjModel.Load(objPath, material, _holder.transform); // holder is inactive → proto stays inactive
@@ -170,7 +170,7 @@ namespace SimpleFishingTrap
                 }
             }
 
-            if (icon == null) icon = ObjModel.LoadSprite(FindFile("SimpleFishingTrap_Icon.png"));
+            if (icon == null) icon = ObjModel.LoadSprite(FindFile(ObjModel.IconFile));
             if (icon != null) piece.m_icon = icon;
 
             if (proto == null) return false;
