@@ -28,7 +28,7 @@ namespace SimpleFishingTrap
         internal static ConfigEntry<string> CraftingStationName;
         internal static ConfigEntry<bool> EnforceServerConfig;
 
-        private HarmonyLib.Harmony _harmony;
+        private Harmony _harmony;
         private FileSystemWatcher _watcher;
         /// <summary>
         /// The watcher raises its events on a worker thread. This flag hands the reload over to
@@ -118,7 +118,7 @@ namespace SimpleFishingTrap
         {
             try
             {
-                _watcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath,
+                _watcher = new FileSystemWatcher(Paths.ConfigPath,
                     Path.GetFileName(Config.ConfigFilePath));
                 // Created and Renamed are watched as well as Changed, because editors that save by
                 // writing a temporary file and renaming it never raise Changed.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -157,8 +156,8 @@ namespace SimpleFishingTrap
             // Without a ZDO, no RPC or tick is registered, so the component stays inert.
             if (_nview == null || _nview.GetZDO() == null) return;
 
-            _nview.Register(RpcExtract, new Action<long>(RPC_Extract));
-            _nview.Register<int>(RpcGive, new Action<long, int>(RPC_Give));
+            _nview.Register(RpcExtract, RPC_Extract);
+            _nview.Register<int>(RpcGive, RPC_Give);
 
             _fishVisuals = GetComponentsInChildren<Transform>(true)
                 .Where(t => t.name.StartsWith("FishVisual", StringComparison.OrdinalIgnoreCase))
@@ -218,7 +217,7 @@ namespace SimpleFishingTrap
             // Example: SecondsPerFish 60, stored progress 50, elapsed 130 gives 180, so 3 fish and
             // 0 left over. With elapsed 20 it gives 70, so 1 fish and 10 carried into the next
             // one.
-            float progress = zdo.GetFloat(KeyProgress, 0f) + (float)elapsed;
+            float progress = zdo.GetFloat(KeyProgress, 0f) + elapsed;
             int produced = (int)(progress / spf);
             if (produced > 0)
             {
@@ -278,7 +277,7 @@ namespace SimpleFishingTrap
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
             if (hold || !Valid) return false;
-            if (!PrivateArea.CheckAccess(base.transform.position, 0f, true, false)) return true;
+            if (!PrivateArea.CheckAccess(transform.position, 0f, true, false)) return true;
             if (Count <= 0)
             {
                 user.Message(MessageHud.MessageType.Center, "The trap is empty");
@@ -575,7 +574,7 @@ namespace SimpleFishingTrap
                 var albedo = LoadTexture(TrapPrefab.FindFile(AlbedoFile), false);
                 if (albedo != null) m.mainTexture = albedo;
                 else Plugin.Log.LogWarning("'" + AlbedoFile + "' not found — model will be untextured.");
-                m.color = UnityEngine.Color.white;
+                m.color = Color.white;
                 if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", 0f);
                 if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0.1f);
 
@@ -593,7 +592,7 @@ namespace SimpleFishingTrap
             Plugin.Log.LogWarning("No plain Unity shader found; falling back to a copy of the chest material.");
             var mat = baseMaterial != null ? new Material(baseMaterial) : new Material(Shader.Find("Custom/Piece"));
             mat.name = "SimpleFishingTrap_Mat";
-            if (mat.HasProperty("_Color")) mat.SetColor("_Color", UnityEngine.Color.white);
+            if (mat.HasProperty("_Color")) mat.SetColor("_Color", Color.white);
 
             var mainTex = LoadTexture(TrapPrefab.FindFile(AlbedoFile), false);
             if (mainTex != null && mat.HasProperty("_MainTex")) mat.SetTexture("_MainTex", mainTex);
@@ -630,7 +629,7 @@ namespace SimpleFishingTrap
                 if (mat.HasProperty(extra)) mat.SetTexture(extra, null);
             if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", 0f);
             if (mat.HasProperty("_Glossiness")) mat.SetFloat("_Glossiness", 0.1f);
-            if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", UnityEngine.Color.black);
+            if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", Color.black);
             mat.DisableKeyword("_EMISSION");
             mat.DisableKeyword("_METALLICGLOSSMAP");
             return mat;

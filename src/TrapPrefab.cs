@@ -28,7 +28,7 @@ namespace SimpleFishingTrap
         private static bool _bundleTried;
 
         // the live scene's prefab list, captured the first time we see one (see Find)
-        private static System.Collections.Generic.List<GameObject> _sceneList;
+        private static List<GameObject> _sceneList;
 
         internal static void Register(ZNetScene scene)
         {
@@ -111,8 +111,8 @@ namespace SimpleFishingTrap
             // Piece is read without a null check, so the base prefab must carry a Piece on its
             // root.
             piece.m_name = "Simple Fishing Trap";
-            piece.m_description = $"Slowly catches Raw Fish. Must be placed right next to water. " +
-                                  $"Holds a limited number of fish — empty it to keep it catching.";
+            piece.m_description = "Slowly catches Raw Fish. Must be placed right next to water. " +
+                                  "Holds a limited number of fish — empty it to keep it catching.";
             piece.m_category = Piece.PieceCategory.Crafting;
             // Clearing these two lets the trap be placed off the ground and in water.
             piece.m_groundOnly = false;
