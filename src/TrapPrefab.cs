@@ -247,8 +247,8 @@ namespace SimpleFishingTrap
         {
             // The two fixed locations are checked before the recursive search, so a file next to
             // the DLL wins over copies elsewhere in plugins.
-            var dirs = new List<string> { Path.Combine(Plugin.PluginDir, fileName), Path.Combine(Path.Combine(Plugin.PluginDir, "Assets"), fileName) };
-            foreach (string path in dirs) if (File.Exists(path)) return path;
+            var candidates = new List<string> { Path.Combine(Plugin.PluginDir, fileName), Path.Combine(Path.Combine(Plugin.PluginDir, "Assets"), fileName) };
+            foreach (string path in candidates) if (File.Exists(path)) return path;
 
             try
             {
